@@ -147,11 +147,20 @@ namespace RENDANOR.Tests
             post.Invoke(null, new object[] { handle, Enum.ToObject(msg, 0x202), IntPtr.Zero, (IntPtr)0x50005 });
         }
 
+        /// <summary>
+        /// Mono's file dialogs open in the last folder they showed, and stop at a warning when it is
+        /// gone, as a test's folder is: have them open in folder.
+        /// </summary>
+        public static void StartFileDialogsIn(string folder)
+        {
+            typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", folder });
+        }
+
         /// <summary>Answers the open file dialog with fileName, or cancels it for null.</summary>
         public static void AnswerFileDialog(string fileName)
         {
             Form dialog = WaitForForm("Select a TestStand sequence file");
-            dialog.Invoke(new Action(() =>
+            dialog.BeginInvoke(new Action(() =>
             {
                 if( fileName != null )
                 {
