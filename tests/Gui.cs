@@ -149,7 +149,7 @@ namespace RENDANOR.Tests
 
         /// <summary>
         /// Mono's file dialogs open in the last folder they showed, and stop at a warning when it is
-        /// gone, as a test's folder is: have them open in folder.
+        /// gone, as a test's folder soon is: have them open in folder.
         /// </summary>
         public static void StartFileDialogsIn(string folder)
         {

@@ -86,7 +86,7 @@ namespace RENDANOR.Tests
             Thread program = Gui.Start();
             Form window = Gui.WaitForForm(APP_NAME);
             Control button = window.Controls.Find("buttonUpdtViCalls", true)[0];
-            Gui.StartFileDialogsIn(this.temp);
+            Gui.StartFileDialogsIn(Gui.BinDir);
 
             Gui.Click(button);
             Gui.AnswerFileDialog(this.Write(Path.Combine(this.temp, "notes.txt"), "no sequence"));
