@@ -22,7 +22,8 @@ namespace RENDANOR.Tests
             Assert.Equal(string.Join(Environment.NewLine, shown) + Environment.NewLine, Gui.Text(window, "txtOutput"));
 
             Gui.Close(window, program);
-            Assert.Equal(shown.Concat(new[] { "Shutting down ...", "... shutdown finished." }), Gui.LogLines().Skip(Gui.LogLines().Length - 5));
+            string[] log = Gui.LogLines();
+            Assert.Equal(shown.Concat(new[] { "Shutting down ...", "... shutdown finished." }), log.Skip(log.Length - 5));
         }
 
         [Fact]
