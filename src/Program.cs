@@ -34,8 +34,14 @@ namespace RENDANOR
                 Logger.Init(APP_NAME, false);
 
                 TsController controller = new TsController(OutputMessage);
+                controller.ShutdownFinished += (sender, e) => Application.ExitThread();
                 controller.UpdateViCalls(args[0]);
-                controller.Shutdown();
+                // Shutdown returns true while it is pending: messages are then handled until
+                // ShutdownFinished ends the loop, so the log is closed after the final message.
+                if( controller.Shutdown() )
+                {
+                    Application.Run();
+                }
 
                 Logger.Close();
             }

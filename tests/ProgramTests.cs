@@ -71,7 +71,8 @@ namespace RENDANOR.Tests
                 "\tupdating step 'Last'",
                 $"Sequence file '{sequenceFile}' closed.",
                 "... done.",
-                "Shutting down ..."
+                "Shutting down ...",
+                "... shutdown finished."
             }, Gui.LogLines().Skip(3));
             Assert.Equal(new[] { "voltage", "current" }, Parameters(sequenceFile, "Init"));
             Assert.Equal(new[] { "voltage", "current" }, Parameters(sequenceFile, "Last"));
