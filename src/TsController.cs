@@ -298,12 +298,12 @@ namespace RENDANOR
         {
             this.Output($"Updating sequence file '{sequenceFile}' ...");
 
-            this.engine.LoadTypePaletteFilesEx(TypeConflictHandlerTypes.TCH_SILENT_LOAD, (int)0);
+            this.engine.LoadTypePaletteFilesEx(TypeConflictHandlerTypes.TCH_SILENT_LOAD, 0);
             this.currentSeqFile = this.engine.GetSequenceFileEx(sequenceFile, 16, TypeConflictHandlerTypes.TCH_SILENT_LOAD);
 
             for( int seqIdx = 0; seqIdx < this.currentSeqFile.NumSequences; seqIdx++ )
             {
-                NationalInstruments.TestStand.Interop.API.Sequence sequence = this.currentSeqFile.GetSequence(seqIdx);
+                Interop.API.Sequence sequence = this.currentSeqFile.GetSequence(seqIdx);
 
                 // Every StepGroups value is visited, so no group of steps is skipped.
                 foreach( StepGroups group in Enum.GetValues(typeof(StepGroups)).Cast<StepGroups>() )
@@ -329,7 +329,7 @@ namespace RENDANOR
                                     // If Module is not a LabVIEWModule, the cast gives null. The
                                     // following call then throws and the step is reported as
                                     // skipped.
-                                    var lvModule = step.Module as NationalInstruments.TestStand.Interop.AdapterAPI.LabVIEWModule;
+                                    var lvModule = step.Module as Interop.AdapterAPI.LabVIEWModule;
                                     lvModule.LoadPrototype(false);
 
                                     this.Output($"\tupdating step '{step.Name}'");
@@ -368,7 +368,7 @@ namespace RENDANOR
 
             // Null or empty selects the default path. Any other value must be an existing
             // directory.
-            if( !string.IsNullOrEmpty(path) && !System.IO.Directory.Exists(path) )
+            if( !string.IsNullOrEmpty(path) && !Directory.Exists(path) )
             {
                 throw new Exception("Invalid configuration path.");
             }
@@ -379,8 +379,8 @@ namespace RENDANOR
             if( string.IsNullOrEmpty(path) )
             {
                 // compute the local application configuration path
-                path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                              string.Format("National Instruments\\TestStand {0} ({1})\\Cfg", this.Version, this.Is32Bit ? "32-bit" : "64-bit"));
+                path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                    string.Format("National Instruments\\TestStand {0} ({1})\\Cfg", this.Version, this.Is32Bit ? "32-bit" : "64-bit"));
             }
 
 
@@ -417,7 +417,7 @@ namespace RENDANOR
         /// </summary>
         public void AddSearchDirectory(string path, bool withSubDirs = false, SD_INSERT_POSITION pos = SD_INSERT_POSITION.TOP)
         {
-            if( System.IO.Directory.Exists(path) )
+            if( Directory.Exists(path) )
             {
                 SearchDirectories sds = this.engine.SearchDirectories;
                 foreach( Interop.API.SearchDirectory sd in sds )
