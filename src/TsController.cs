@@ -34,7 +34,7 @@ namespace RENDANOR
 
         public delegate void OutputMethod(string message, bool clear = false);
         #endregion
-        #region private types
+        #region private fields
 
         private TS_CTRL_STATE state;
 
